@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -231,6 +232,8 @@ namespace Cyvarix.PrintAgent {
             grid.EnableHeadersVisualStyles = false; grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
             grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(247, 249, 252), ForeColor = muted, Font = new System.Drawing.Font(DesktopDrawing.FontName, 10), Padding = new Padding(10, 0, 0, 0), SelectionBackColor = Color.FromArgb(247, 249, 252) };
             grid.DefaultCellStyle = new DataGridViewCellStyle { ForeColor = ink, BackColor = Color.White, SelectionBackColor = Color.FromArgb(241, 246, 255), SelectionForeColor = ink, Padding = new Padding(10, 0, 0, 0) };
+            // Mono leaves an unset cell font null instead of taking the grid's, which the painting below reads.
+            grid.DefaultCellStyle.Font = Font;
             grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(249, 251, 254);
             grid.ColumnHeadersHeight = 40; grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
             grid.RowTemplate.Height = 44; grid.AllowUserToResizeRows = false; grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; grid.MultiSelect = false;
@@ -327,5 +330,82 @@ namespace Cyvarix.PrintAgent {
         /// Mapping keys are printer ids as strings.
         /// </summary>
         bool IsMapped(Printer p) { return state.Mapping.ContainsKey(p.id.ToString()); }
+        async Task Login() {
+            if (String.IsNullOrWhiteSpace(user.Text) || String.IsNullOrEmpty(password.Text)) { Log("请输入工位账号和登录密码。"); return; }
+            login.Enabled = false;
+            try {
+                Dictionary<string, object> response;
+                using (var api = new Api(server.Text.Trim(), null, state.Device)) response = await api.Post("auth/login", new { username = user.Text.Trim(), password = password.Text });
+                state.Server = server.Text.Trim(); state.User = user.Text.Trim(); state.Token = Convert.ToString(response["token"]); state.Station = Convert.ToInt64(response["station"]); Storage.Save(state);
+                SetPrinters(response); password.Clear(); SetSession(true); Log("登录成功：" + state.User + "。");
+            } catch (Exception ex) { Log("登录失败：" + Reason(ex)); }
+            finally { login.Enabled = true; }
+        }
+        Task Logout() {
+            if (cancellation != null) { Log("请先停止接单，再退出登录。"); return Task.CompletedTask; }
+            state.Token = String.Empty; Storage.Save(state); SetSession(false); Log("已退出登录。");
+            return Task.CompletedTask;
+        }
+        /// <summary>
+        /// Without --autostart or a saved token only pending receipts are delivered.
+        /// </summary>
+        async Task AutoStart() {
+            await FlushReports();
+            if (!Environment.GetCommandLineArgs().Contains("--autostart") || String.IsNullOrEmpty(state.Token)) return;
+            try {
+                Dictionary<string, object> response;
+                using (var api = new Api(state.Server, state.Token, state.Device)) response = await api.Post("auth/session", new { });
+                SetPrinters(response); SetSession(true); Log("已自动登录：" + state.User + "。");
+            } catch (Exception ex) { Log("自动登录失败：" + Reason(ex)); return; }
+            await StartWorker();
+        }
+        /// <summary>
+        /// Saves the grid's queue choices under the printer ids; an empty choice removes the entry.
+        /// </summary>
+        void SaveMapping() {
+            grid.EndEdit();
+            foreach (DataGridViewRow row in grid.Rows) { var id = Convert.ToString(row.Cells["id"].Value); var queue = Convert.ToString(row.Cells["queue"].Value); if (String.IsNullOrEmpty(queue)) state.Mapping.Remove(id); else state.Mapping[id] = queue; }
+            Storage.Save(state);
+        }
+        /// <summary>
+        /// Claims and executes jobs until stopped. A 401 ends the loop; any other error is logged
+        /// and the claim retried after a pause.
+        /// </summary>
+        async Task StartWorker() {
+            if (cancellation != null) return;
+            SaveMapping();
+            if (!printers.Any(IsMapped)) { Log("请先为至少一台打印机选择本机 USB 打印队列。"); return; }
+            cancellation = new CancellationTokenSource(); var token = cancellation.Token;
+            UpdateStatus(true); start.Enabled = false; stop.Enabled = true; Log("开始接单。");
+            try {
+                using (var api = new Api(state.Server, state.Token, state.Device)) while (!token.IsCancellationRequested) {
+                    try {
+                        object job; (await api.Post("jobs/claim", new { station = state.Station })).TryGetValue("job", out job);
+                        if (job == null) await Task.WhenAny(Task.Delay(3000, token));
+                        else await Execute(api, Storage.Json.Deserialize<Job>(Storage.Json.Serialize(job)));
+                    } catch (ApiException ex) when (ex.Status == 401) { Log("接单已中止：" + Reason(ex)); break; }
+                    catch (Exception ex) { Log("接单失败，稍后重试：" + Reason(ex)); await Task.WhenAny(Task.Delay(10000, token)); }
+                }
+            } catch (Exception ex) { Log("接单已中止：" + Reason(ex)); }
+            finally { cancellation.Dispose(); cancellation = null; stop.Enabled = false; start.Enabled = authenticated; UpdateStatus(false); Log("已停止接单。"); }
+        }
+        /// <summary>
+        /// Each receipt goes to the server, token and device it was made for. One that cannot be
+        /// delivered stays pending for the next flush.
+        /// </summary>
+        async Task FlushReports() {
+            foreach (var receipt in state.Pending.ToList()) {
+                try {
+                    using (var api = new Api(receipt.server, receipt.token, receipt.device)) await api.Post("jobs/" + receipt.id + "/report", new { claim_token = receipt.claim_token, status = receipt.status, error = receipt.error, station = receipt.station });
+                    state.Pending.Remove(receipt); Storage.Save(state);
+                } catch (Exception ex) { Log("任务 " + receipt.id + " 回报未送达，稍后重试：" + Reason(ex)); }
+            }
+        }
+        static string Reason(Exception ex) {
+            var api = ex as ApiException;
+            if (api != null) return "服务器返回 " + api.Status + "：" + api.Message + "。";
+            if (ex is HttpRequestException || ex is TaskCanceledException) return "无法连接服务器（" + (ex.InnerException ?? ex).Message + "）。";
+            return ex.Message;
+        }
     }
 }

@@ -14,6 +14,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -64,6 +65,18 @@ namespace Cyvarix.PrintAgent {
             client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = uri, Timeout = TimeSpan.FromSeconds(25), MaxResponseContentBufferSize = 24 * 1024 * 1024 };
             if (!string.IsNullOrEmpty(token)) client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             client.DefaultRequestHeaders.Add("X-Print-Device", device);
+        }
+        /// <summary>
+        /// Posts the body as JSON. A status outside 2xx throws ApiException with the server's error
+        /// message, or the reason phrase when the answer carries none.
+        /// </summary>
+        internal async Task<Dictionary<string, object>> Post(string path, object body) {
+            using (var content = new StringContent(Storage.Json.Serialize(body), Encoding.UTF8, "application/json")) using (var response = await client.PostAsync(path, content)) {
+                var text = await response.Content.ReadAsStringAsync(); Dictionary<string, object> answer = null;
+                try { answer = Storage.Json.Deserialize<Dictionary<string, object>>(text); } catch (Exception) { }
+                object error; if (!response.IsSuccessStatusCode) throw new ApiException((int)response.StatusCode, answer != null && answer.TryGetValue("error", out error) && error != null ? Convert.ToString(error) : response.ReasonPhrase);
+                if (answer == null) throw new InvalidOperationException("服务器响应无效。"); return answer;
+            }
         }
         public void Dispose() { client.Dispose(); }
     }
