@@ -3,12 +3,13 @@
 
 Accounts and printers come from wms.json beside this file; tokens and jobs live in memory.
 Usage: python3 wms_server.py [--port 8000] [--data wms.json]"""
-import argparse, json, os, re, secrets, threading
+import argparse, json, os, re, secrets, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 lock = threading.Lock()
 tokens = {}  # token -> account
 jobs = []
+FIRST_ID = int(time.time() * 1000)  # job ids do not repeat across restarts, as the agent's sent records expect
 
 
 class ApiError(Exception):
@@ -61,7 +62,7 @@ class Handler(BaseHTTPRequestHandler):
             printer = next((p for p in DATA["printers"] if p["id"] == int(body["printer_id"])), None)
             if printer is None:
                 raise ApiError(400, "unknown printer")
-            job = {"id": len(jobs) + 1, "printer_id": printer["id"], "html": body["html"], "width_mm": body["width_mm"],
+            job = {"id": FIRST_ID + len(jobs), "printer_id": printer["id"], "html": body["html"], "width_mm": body["width_mm"],
                    "height_mm": body["height_mm"], "state": "queued", "error": None, "claim_token": None, "station": None, "device": None}
             jobs.append(job)
             return {"id": job["id"]}
@@ -77,7 +78,7 @@ class Handler(BaseHTTPRequestHandler):
             return {"job": {"id": job["id"], "claim_token": job["claim_token"], "printer": printer,
                             "document": {"html": job["html"], "width_mm": job["width_mm"], "height_mm": job["height_mm"]}}}
         match = re.fullmatch(r"jobs/(\d+)/(start|report)", path)
-        job = jobs[int(match.group(1)) - 1] if match and 0 < int(match.group(1)) <= len(jobs) else None
+        job = jobs[int(match.group(1)) - FIRST_ID] if match and 0 <= int(match.group(1)) - FIRST_ID < len(jobs) else None
         if job is None:
             raise ApiError(404, "not found")
         if body["claim_token"] != job["claim_token"]:

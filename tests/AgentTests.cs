@@ -60,8 +60,8 @@ namespace Cyvarix.PrintAgent.Tests {
             var before = Directory.GetFiles(Path.Combine(Spool, "LabelUSB"), "*.prn");
             using (var form = Open()) {
                 form.LogIn();
-                var queue = form.Grid().Rows.Cast<DataGridViewRow>().Single(r => (int)r.Cells["id"].Value == 2).Cells["queue"];
-                Assert.DoesNotContain("LabelLPT", ((DataGridViewComboBoxCell)queue).Items.Cast<object>());
+                var queue = (DataGridViewComboBoxCell)form.QueueCell(2);
+                Assert.DoesNotContain("LabelLPT", queue.Items.Cast<object>());
                 form.Button("开始接单").PerformClick(); Pump(100);
                 Assert.Contains("请先为至少一台打印机选择本机 USB 打印队列", form.LogText());
                 queue.Value = "LabelUSB";
@@ -82,7 +82,7 @@ namespace Cyvarix.PrintAgent.Tests {
                 Assert.Contains(printed[0], b => b != 0xFF && b != (byte)'\r');
                 form.Button("退出登录").PerformClick(); Pump(100);
                 form.LogIn();
-                Assert.Equal("LabelUSB", queue.DataGridView == null ? form.Grid().Rows.Cast<DataGridViewRow>().Single(r => (int)r.Cells["id"].Value == 2).Cells["queue"].Value : queue.Value);
+                Assert.Equal("LabelUSB", form.QueueCell(2).Value);
             }
         }
 
@@ -131,7 +131,7 @@ namespace Cyvarix.PrintAgent.Tests {
                 var menu = ((NotifyIcon)typeof(MainForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).ContextMenuStrip.Items;
                 menu[0].PerformClick(); Pump(100);
                 Assert.True(form.Visible);
-                form.Grid().Rows.Cast<DataGridViewRow>().First().Cells["queue"].Value = "LabelUSB";
+                form.QueueCell(1).Value = "LabelUSB";
                 form.Button("开始接单").PerformClick(); Pump(100);
                 menu[1].PerformClick(); Pump(100);
                 Assert.Contains("请先停止接单，再退出。", form.LogText());

@@ -62,6 +62,7 @@ namespace Cyvarix.PrintAgent.Tests {
         internal static string Badge(this MainForm form) => All<StatusLabel>(form).Single().Text;
         internal static string LogText(this MainForm form) => All<SmoothLog>(form).Single().Text;
         internal static DataGridView Grid(this MainForm form) => All<DataGridView>(form).Single();
+        internal static DataGridViewCell QueueCell(this MainForm form, int printer) => form.Grid().Rows.Cast<DataGridViewRow>().Single(r => (int)r.Cells["id"].Value == printer).Cells["queue"];
 
         internal static void LogIn(this MainForm form, string user = "station01", string password = "pass0101", string server = null) {
             form.Box("服务器地址").Text = server ?? Server; form.Box("工位账号").Text = user; form.Box("登录密码").Text = password;
