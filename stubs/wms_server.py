@@ -19,6 +19,8 @@ class ApiError(Exception):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps the agent's connection open between calls
+
     def answer(self, status, body):
         data = json.dumps(body, ensure_ascii=False).encode()
         self.send_response(status)
