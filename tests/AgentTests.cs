@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -91,7 +92,7 @@ namespace Cyvarix.PrintAgent.Tests {
             var login = Call("auth/login", new { username = "station01", password = "pass0101" });
             var token = (string)login["token"];
             var id = Queue(2, Label);
-            var claim = (string)((System.Collections.Generic.Dictionary<string, object>)Call("jobs/claim", new { station = 1 }, token)["job"])["claim_token"];
+            var claim = (string)((Dictionary<string, object>)Call("jobs/claim", new { station = 1 }, token)["job"])["claim_token"];
             var state = new Settings { Server = Server, User = "station01", Station = 1 };
             state.Pending.Add(new Receipt { id = id, claim_token = claim, status = "uncertain", error = "发送阶段中断", server = Server, token = token, device = state.Device, station = 1 });
             state.Pending.Add(new Receipt { id = 99, claim_token = "x", status = "failed", server = "http://127.0.0.1:1/", token = token, device = state.Device, station = 1 });
@@ -107,8 +108,7 @@ namespace Cyvarix.PrintAgent.Tests {
             var token = (string)Call("auth/login", new { username = "station01", password = "pass0101" })["token"];
             var state = new Settings { Server = Server, User = "station01", Station = 1, Token = token };
             state.Mapping["2"] = "LabelUSB";
-            if (Directory.Exists(Storage.Root)) Directory.Delete(Storage.Root, true);
-            Storage.Save(state);
+            Reset(state);
             var id = Queue(2, Label);
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrintAgent.exe");
             using (var agent = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --autostart") { UseShellExecute = false }))

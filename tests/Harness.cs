@@ -45,9 +45,12 @@ namespace Cyvarix.PrintAgent.Tests {
         internal static string State(long id) => (string)Job(id)["state"];
 
         /// <summary>A fresh local state (or the given one) and the window shown on it.</summary>
-        internal static MainForm Open(Settings state = null) {
+        internal static void Reset(Settings state) {
             if (Directory.Exists(Storage.Root)) Directory.Delete(Storage.Root, true);
             if (state != null) Storage.Save(state);
+        }
+        internal static MainForm Open(Settings state = null) {
+            Reset(state);
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var form = new MainForm(); form.Show(); Pump(200); return form;
         }
