@@ -9,7 +9,7 @@
 #include <sys/stat.h>
 #include <time.h>
 
-typedef struct { char folder[4096]; FILE *document; char path[4200]; } queue_t;
+typedef struct { char folder[4096]; FILE *document; } queue_t;
 typedef struct { uint16_t *name, *output, *type; } doc_info_t;
 
 static void utf8(const uint16_t *text, char *out, size_t size) {
@@ -49,11 +49,12 @@ int ClosePrinter(queue_t *q) {
 int StartDocPrinter(queue_t *q, int level, doc_info_t *info) {
     static int next = 0;
     struct timespec now;
+    char path[4200];
     (void)info;
     if (!q || level != 1 || q->document) return 0;
     clock_gettime(CLOCK_REALTIME, &now);
-    snprintf(q->path, sizeof q->path, "%s/%lld-%09ld-%d.prn", q->folder, (long long)now.tv_sec, now.tv_nsec, ++next);
-    q->document = fopen(q->path, "wbx");
+    snprintf(path, sizeof path, "%s/%lld-%09ld-%d.prn", q->folder, (long long)now.tv_sec, now.tv_nsec, ++next);
+    q->document = fopen(path, "wbx");
     return q->document ? next : 0;
 }
 
