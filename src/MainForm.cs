@@ -56,8 +56,8 @@ namespace Cyvarix.PrintAgent {
             // running.
             tray.ContextMenuStrip.Items.Add("退出", null, delegate { if (cancellation != null) { Log("请先停止接单，再退出。"); Show(); return; } closing = true; Close(); });
             // The window close button only hides to the tray. A real close happens only after the
-            // tray quit item sets the closing flag.
-            FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!closing) { e.Cancel = true; Hide(); } else tray.Dispose(); };
+            // tray quit item sets the closing flag, or when Windows ends the session.
+            FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!closing && e.CloseReason != CloseReason.WindowsShutDown) { e.Cancel = true; Hide(); } else tray.Dispose(); };
             Resize += delegate { if (WindowState == FormWindowState.Minimized) Hide(); };
             Log("就绪。关闭窗口将最小化托盘；提交仅代表 Windows 队列接收，不代表已出纸。");
             Shown += async delegate { await AutoStart(); };

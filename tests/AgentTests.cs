@@ -138,6 +138,9 @@ namespace Cyvarix.PrintAgent.Tests {
                 Assert.False(form.IsDisposed);
                 form.Button("停止接单").PerformClick();
                 Until(() => form.Button("开始接单").Enabled, "worker stopped");
+                var ending = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { ending });
+                Assert.False(ending.Cancel);
                 var closed = false; form.FormClosed += delegate { closed = true; };
                 menu[1].PerformClick(); Pump(100);
                 Assert.True(closed);
