@@ -60,9 +60,8 @@ namespace Cyvarix.PrintAgent {
             // fragment is rejected. The trailing slash makes relative request paths resolve under
             // the base path.
             Uri uri; if (!Uri.TryCreate(server.TrimEnd('/') + "/", UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps && (uri.Scheme != Uri.UriSchemeHttp || !uri.IsLoopback) || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment)) throw new InvalidOperationException("服务地址须为 HTTPS；本机联调可使用 http://127.0.0.1:8000。");
-            // Redirects are not followed, so a 3xx reaches the caller as is. The buffer limit
-            // matches the serializer's MaxJsonLength.
-            client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = uri, Timeout = TimeSpan.FromSeconds(25), MaxResponseContentBufferSize = 24 * 1024 * 1024 };
+            // Redirects are not followed, so a 3xx reaches the caller as is.
+            client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = uri, Timeout = TimeSpan.FromSeconds(25), MaxResponseContentBufferSize = Storage.Json.MaxJsonLength };
             if (!string.IsNullOrEmpty(token)) client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             client.DefaultRequestHeaders.Add("X-Print-Device", device);
         }
