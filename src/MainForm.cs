@@ -19,7 +19,7 @@ namespace Cyvarix.PrintAgent {
         readonly TextBox server = new TextBox(), user = new TextBox();
         readonly TextBox password = new TextBox { UseSystemPasswordChar = true };
         readonly Button login = new ActionButton { Text = "登录" }, start = new ActionButton { Text = "启动" }, stop = new ActionButton { Text = "停止", Enabled = false };
-        TableLayoutPanel layout;
+        TableLayoutPanel loginFields;
         readonly CheckBox autorun = new CheckBox { Text = "登录 Windows 后自动启动并接单", AutoSize = true };
         readonly DataGridView grid = new DataGridView { AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, Height = 180, Dock = DockStyle.Fill };
         readonly SmoothLog log = new SmoothLog { Dock = DockStyle.Fill };
@@ -98,7 +98,7 @@ namespace Cyvarix.PrintAgent {
         }
         void SetSession(bool signedIn) {
             authenticated = signedIn;
-            layout.Visible = !signedIn;
+            loginFields.Visible = !signedIn;
             sectionTitle.Text = signedIn ? "工位：" + state.User : "登录工位";
             sectionHint.Text = signedIn ? "核对下方打印机映射，点击开始接单以处理仓库任务。" : "使用后台分配的工位账号，连接当前电脑的打印服务。";
             // Absolute row heights set after construction are not auto-scaled, so they are scaled
@@ -201,12 +201,12 @@ namespace Cyvarix.PrintAgent {
             accountContent.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
             sectionTitle = Caption("登录工位", 14, true); sectionHint = Caption("使用工位账号登录，连接本机打印服务", 10, false); sectionHint.ForeColor = muted;
             accountContent.Controls.Add(sectionTitle, 0, 0); accountContent.Controls.Add(sectionHint, 0, 1);
-            layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 2, Margin = new Padding(0, 4, 0, 12) };
-            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 24)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-            var serverField = LoginField("服务器地址", server, 0); layout.Controls.Add(serverField, 0, 0); layout.SetColumnSpan(serverField, 3);
-            layout.Controls.Add(LoginField("工位账号", user, 1), 0, 1); layout.Controls.Add(LoginField("登录密码", password, 2), 2, 1);
-            accountContent.Controls.Add(layout, 0, 2);
+            loginFields = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 2, Margin = new Padding(0, 4, 0, 12) };
+            loginFields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); loginFields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 24)); loginFields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            loginFields.RowStyles.Add(new RowStyle(SizeType.Percent, 50)); loginFields.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            var serverField = LoginField("服务器地址", server, 0); loginFields.Controls.Add(serverField, 0, 0); loginFields.SetColumnSpan(serverField, 3);
+            loginFields.Controls.Add(LoginField("工位账号", user, 1), 0, 1); loginFields.Controls.Add(LoginField("登录密码", password, 2), 2, 1);
+            accountContent.Controls.Add(loginFields, 0, 2);
             var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
             login.Text = "登录工位"; start.Text = "开始接单"; stop.Text = "停止接单"; StyleButton(login, true); StyleButton(start, true); StyleButton(stop, false); StyleButton(logout, false);
             actions.Controls.AddRange(new Control[] { login, start, stop, logout });
